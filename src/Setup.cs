@@ -154,8 +154,9 @@ namespace Midnight
             string defaultRoot = AppDomain.CurrentDomain.BaseDirectory;
             // MultimaStart.exe lives one folder below the installation root.
             if (selfName.Equals("MultimaStart.exe", StringComparison.OrdinalIgnoreCase)) defaultRoot = Path.GetFullPath(Path.Combine(defaultRoot, ".."));
-            // The installer always targets C:\UOM, wherever it is run from.
-            if (explicitInstaller) defaultRoot = "C:\\UOM";
+            // The installer targets C:\UOM on Windows, wherever it is run from; where paths use '/'
+            // (Mono on Linux), it targets UOM in the user's home folder.
+            if (explicitInstaller) defaultRoot = Path.DirectorySeparatorChar == '/' ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "UOM") : "C:\\UOM";
             Application.Run(new SetupWindow(Path.GetFullPath(defaultRoot), explicitInstaller));
         }
     }
