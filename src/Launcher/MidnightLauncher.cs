@@ -25,7 +25,7 @@ namespace Midnight
             BackColor = Color.FromArgb(17, 21, 26); ForeColor = Color.Gainsboro; Font = new Font("Segoe UI", 10);
             store = new Store(root, Write);
             var panel = new OrnatePanel { Dock = DockStyle.Fill, Padding = new Padding(22), BackColor = BackColor };
-            var logo = new LivingLogo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "logo.png")) { Dock = DockStyle.Top, Height = 90 };
+            var logo = new LivingLogo(Path.Combine(root, "Launcher", "assets", "logo.png")) { Dock = DockStyle.Top, Height = 90 };
             var tools = new CenteredToolPanel { Dock = DockStyle.Top };
             // New character and Backup token take the text field; the others act on the selected
             // profile.
