@@ -13,7 +13,9 @@ using Xunit;
 
 static class Fixture
 {
-    public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string Bin = Path.GetDirectoryName(typeof(Fixture).Assembly.Location);
+    /// <summary>The launcher's window on root, with the logo it shows from root/Launcher/assets.</summary>
+    public static LauncherWindow Launcher(string root) { Disk.Atomic(Path.Combine(root, "Launcher", "assets", "logo.png"), File.ReadAllBytes(Path.Combine(Bin, "assets", "logo.png"))); return new LauncherWindow(root); }
     public static string Temp() { string d = Path.Combine(Path.GetTempPath(), "midnight-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
     public static Store NewStore(string root, Action<Config> set = null) { var c = new Config(); set?.Invoke(c); Disk.Save(Path.Combine(root, "launcher.json"), c); return new Store(root, s => { }); }
     public static byte[] Bytes(string s) => Encoding.UTF8.GetBytes(s);

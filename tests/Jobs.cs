@@ -84,7 +84,7 @@ public class Jobs
             Disk.Atomic(Path.Combine(root, "Launcher", "MultimaStart.exe"), Bytes("starter v2"));
 
             using (var ready = new EventWaitHandle(false, EventResetMode.ManualReset, StartupReady.Name(root)))
-            using (var window = new LauncherWindow(root))
+            using (var window = Launcher(root))
             {
                 window.Startup();
                 Assert.True(ready.WaitOne(0));
@@ -138,7 +138,7 @@ public class Jobs
             File.WriteAllText(Path.Combine(store.Client, "player.dat"), "stray");
             store.New("Ann");
 
-            using (var window = new LauncherWindow(root)) window.Play("Ann");
+            using (var window = Launcher(root)) window.Play("Ann");
 
             Assert.Equal("stray", File.ReadAllText(Directory.GetFiles(Path.Combine(store.Characters, "_Unassigned")).Single()));
             Assert.StartsWith("Session played", Text(store.Profile("Ann"), "player.dat"));
