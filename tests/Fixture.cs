@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,8 +16,9 @@ using Xunit;
 static class Fixture
 {
     public static readonly string Bin = Path.GetDirectoryName(typeof(Fixture).Assembly.Location);
-    /// <summary>The launcher's window on root, with the logo it shows from root/Launcher/assets.</summary>
-    public static LauncherWindow Launcher(string root) { Disk.Atomic(Path.Combine(root, "Launcher", "assets", "logo.png"), File.ReadAllBytes(Path.Combine(Bin, "assets", "logo.png"))); return new LauncherWindow(root); }
+    /// <summary>A blank logo.png in a launcher folder's assets, for the window to show.</summary>
+    public static void Logo(string launcher) { Directory.CreateDirectory(Path.Combine(launcher, "assets")); using (var b = new Bitmap(8, 8)) b.Save(Path.Combine(launcher, "assets", "logo.png"), ImageFormat.Png); }
+    public static LauncherWindow Window(string root) { Logo(Path.Combine(root, "Launcher")); return new LauncherWindow(root); }
     public static string Temp() { string d = Path.Combine(Path.GetTempPath(), "midnight-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
     public static Store NewStore(string root, Action<Config> set = null) { var c = new Config(); set?.Invoke(c); Disk.Save(Path.Combine(root, "launcher.json"), c); return new Store(root, s => { }); }
     public static byte[] Bytes(string s) => Encoding.UTF8.GetBytes(s);

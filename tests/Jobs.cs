@@ -38,7 +38,7 @@ public class Jobs
         File.Copy(Path.Combine(Bin, "setup", "Setup.exe.config"), Path.Combine(root, "Start.exe.config"));
         // A swap interrupted after Launcher was moved aside.
         Disk.Atomic(Path.Combine(root, ".launcher-old", "MidnightLauncher.exe"), File.ReadAllBytes(Path.Combine(Bin, "MidnightLauncher.exe")));
-        Disk.Atomic(Path.Combine(root, ".launcher-old", "assets", "logo.png"), File.ReadAllBytes(Path.Combine(Bin, "assets", "logo.png")));
+        Logo(Path.Combine(root, ".launcher-old"));
 
         Assert.True(RunSetup(Path.Combine(root, "Start.exe"), home, root));
         Assert.False(Directory.Exists(Path.Combine(root, ".launcher-old")));
@@ -84,7 +84,7 @@ public class Jobs
             Disk.Atomic(Path.Combine(root, "Launcher", "MultimaStart.exe"), Bytes("starter v2"));
 
             using (var ready = new EventWaitHandle(false, EventResetMode.ManualReset, StartupReady.Name(root)))
-            using (var window = Launcher(root))
+            using (var window = Window(root))
             {
                 window.Startup();
                 Assert.True(ready.WaitOne(0));
@@ -138,7 +138,7 @@ public class Jobs
             File.WriteAllText(Path.Combine(store.Client, "player.dat"), "stray");
             store.New("Ann");
 
-            using (var window = Launcher(root)) window.Play("Ann");
+            using (var window = Window(root)) window.Play("Ann");
 
             Assert.Equal("stray", File.ReadAllText(Directory.GetFiles(Path.Combine(store.Characters, "_Unassigned")).Single()));
             Assert.StartsWith("Session played", Text(store.Profile("Ann"), "player.dat"));
