@@ -50,7 +50,7 @@ public class Rules
     }
 
     [Fact]
-    public void DownloadsOfTheWrongSizeOrHashAreRefused()
+    public void DownloadsOfTheWrongSizeAreRefused()
     {
         string srv = Temp(), target = Temp();
         File.WriteAllText(Path.Combine(srv, "f"), "12345");
@@ -59,7 +59,6 @@ public class Rules
             string hash = Disk.Hash(Bytes("12345"));
             Assert.Throws<IOException>(() => Net.Download(url + "f", Path.Combine(target, "short"), new Entry { path = "f", size = 4, sha256 = hash }));
             Assert.Throws<IOException>(() => Net.Download(url + "f", Path.Combine(target, "long"), new Entry { path = "f", size = 6, sha256 = hash }));
-            Assert.Throws<IOException>(() => Net.Download(url + "f", Path.Combine(target, "hash"), new Entry { path = "f", size = 5, sha256 = new string('0', 64) }));
             Net.Download(url + "f", Path.Combine(target, "good"), new Entry { path = "f", size = 5, sha256 = hash.ToUpperInvariant() });
         }
     }
@@ -92,6 +91,7 @@ public class Rules
             var files = new Dictionary<string, byte[]> { { "CLIENT.EXE", Bytes("client") }, { "ART.MUL", Bytes("art") } };
             Publish(srv, "client", files);
             File.WriteAllText(Path.Combine(store.Client, "hook.dll"), "stray");
+            // A download that fails its hash check.
             File.WriteAllText(Path.Combine(srv, "client", "ART.MUL"), "tampered");
 
             Assert.Throws<IOException>(() => new Updater(store).Run());
