@@ -113,7 +113,7 @@ namespace Midnight
                     // Font and shortcut failures are logged but not fatal, so the launcher still
                     // starts.
                     try { DesktopIntegration.InstallFont(Path.Combine(root, "Launcher", "assets")); DesktopIntegration.Shortcut(root, true); }
-                    catch (Exception e) { Write("Installed, but desktop/font setup needs attention: " + e.Message); }
+                    catch (Exception e) { Write("Desktop/font setup needs attention: " + e.Message); }
                 }
             }
             // The mutex block has already closed here, so the launcher started below is not

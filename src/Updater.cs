@@ -48,7 +48,7 @@ public class Updater
             if (t.Existing.Contains(e.path)) Disk.Atomic(cur, File.ReadAllBytes(Disk.Under(Path.Combine(work, "old"), e.path)));
             else if (File.Exists(cur)) File.Delete(cur);
         }
-        File.Delete(Journal);
+        File.Delete(Journal); if (Directory.Exists(work)) Directory.Delete(work, true);
         store.Log("Rolled back an interrupted update; checking release again.");
     }
 
@@ -96,6 +96,7 @@ public class Updater
                 File.Delete(Journal);
             }
             catch { Recover(); throw; }
+            Directory.Delete(work, true);
         }
         // Unlisted executables are moved only after the update succeeds. A GUID prefix keeps
         // same-named files apart within one second.

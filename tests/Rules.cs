@@ -78,6 +78,13 @@ public class Rules
             Assert.Throws<IOException>(() => new Updater(store).Run());
             Assert.Equal("old client", Text(store.Client, "CLIENT.EXE"));
             Assert.False(File.Exists(Path.Combine(store.Root, "update-transaction.json")));
+            Assert.Empty(Directory.GetDirectories(Path.Combine(store.Root, "Updates")));
+
+            // Once the update succeeds its work folder is gone too.
+            Directory.Delete(Path.Combine(store.Client, "ART.MUL"));
+            new Updater(store).Run();
+            Assert.Equal("new client", Text(store.Client, "CLIENT.EXE"));
+            Assert.Empty(Directory.GetDirectories(Path.Combine(store.Root, "Updates")));
         }
     }
 
