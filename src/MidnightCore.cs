@@ -49,7 +49,7 @@ public static class Disk {
  /// drops those and would resolve to another name. Device names are refused even with an extension,
  /// since "NUL.txt" still opens the device.
  /// </summary>
- public static string Under(string root,string rel){if(string.IsNullOrWhiteSpace(rel)||rel.Contains("\\")||rel.Contains(":")||rel.StartsWith("/"))throw new IOException("Unsafe relative path.");string p=rel;foreach(string part in p.Split('/'))if(part=="."||part==".."||!Regex.IsMatch(part,@"^[A-Za-z0-9_. -]+$")||part.EndsWith(".")||part.EndsWith(" ")||Regex.IsMatch(part,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\\.|$)",RegexOptions.IgnoreCase))throw new IOException("Unsafe path component.");string f=Path.GetFullPath(Path.Combine(root,rel.Replace('/',Path.DirectorySeparatorChar)));string r=Path.GetFullPath(root);string bounded=r.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;if(!f.StartsWith(bounded,StringComparison.OrdinalIgnoreCase))throw new IOException("Path escapes client directory.");string cur=f;while(cur!=null && cur.Length>=bounded.Length-1){if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0)throw new IOException("Links/junctions are not allowed in managed paths.");cur=Path.GetDirectoryName(cur);}return f;}
+ public static string Under(string root,string rel){if(string.IsNullOrWhiteSpace(rel)||rel.Contains("\\")||rel.Contains(":")||rel.StartsWith("/"))throw new IOException("Unsafe relative path.");foreach(string part in rel.Split('/'))if(part=="."||part==".."||!Regex.IsMatch(part,@"^[A-Za-z0-9_. -]+$")||part.EndsWith(".")||part.EndsWith(" ")||Regex.IsMatch(part,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\\.|$)",RegexOptions.IgnoreCase))throw new IOException("Unsafe path component.");string f=Path.GetFullPath(Path.Combine(root,rel.Replace('/',Path.DirectorySeparatorChar)));string r=Path.GetFullPath(root);string bounded=r.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;if(!f.StartsWith(bounded,StringComparison.OrdinalIgnoreCase))throw new IOException("Path escapes client directory.");string cur=f;while(cur!=null && cur.Length>=bounded.Length-1){if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0)throw new IOException("Links/junctions are not allowed in managed paths.");cur=Path.GetDirectoryName(cur);}return f;}
  /// <summary>
  /// FileShare.Read makes the open fail while another process holds the file for writing. An empty
  /// file or one over 16 MiB is refused before anything is overwritten. A file that shrinks mid-read
@@ -124,10 +124,10 @@ public class Store {
   var remove=new List<string>();
   string outbox=Disk.Under(Root,"Outbox");
   if(Directory.Exists(outbox)) foreach(string f in Disk.Files(outbox).Where(f=>f.EndsWith(".json",StringComparison.OrdinalIgnoreCase)))
-   {string path=f;var q=Disk.Load<QueuedProfile>(path); if(string.Equals(q.character,name,StringComparison.OrdinalIgnoreCase)&&string.Equals(q.shard,shard,StringComparison.OrdinalIgnoreCase))remove.Add(path);}    
+   {var q=Disk.Load<QueuedProfile>(f); if(string.Equals(q.character,name,StringComparison.OrdinalIgnoreCase)&&string.Equals(q.shard,shard,StringComparison.OrdinalIgnoreCase))remove.Add(f);}    
   string unk=Disk.Under(Characters,"_Unassigned");
   if(Directory.Exists(unk)) foreach(string f in Disk.Files(unk).Where(f=>f.EndsWith(".dat",StringComparison.OrdinalIgnoreCase)))
-   {string path=f;if(hashes.Contains(Disk.HashFile(path)))remove.Add(path);}    
+   {if(hashes.Contains(Disk.HashFile(f)))remove.Add(f);}    
   string working=Disk.Under(Root,"working-profile.json");
   bool bound=File.Exists(working)&&string.Equals(Disk.Load<Session>(working).Character,name,StringComparison.OrdinalIgnoreCase);
   // The client save is removed if this profile is the working one or the bytes equal one of its
@@ -135,7 +135,7 @@ public class Store {
   string dat=Disk.Under(Client,"player.dat"); if(File.Exists(dat)&&(bound||hashes.Contains(Disk.HashFile(dat))))remove.Add(dat);
   // Files outside the profile go first. The working-profile pointer is cleared only when it names
   // this character.
-  foreach(string f in remove){string path=f;File.Delete(path);} Directory.Delete(d,true);
+  foreach(string f in remove)File.Delete(f); Directory.Delete(d,true);
   if(bound)File.Delete(working); Log("Deleted local profile and player.dat for "+name+". The server character and existing server backups were not deleted.");
  }
  /// <summary>
