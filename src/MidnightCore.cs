@@ -125,8 +125,8 @@ public class Store {
   string outbox=Disk.Under(Root,"Outbox");
   if(Directory.Exists(outbox)) foreach(string f in Disk.Files(outbox).Where(f=>f.EndsWith(".json",StringComparison.OrdinalIgnoreCase)))
    {var q=Disk.Load<QueuedProfile>(f); if(string.Equals(q.character,name,StringComparison.OrdinalIgnoreCase)&&string.Equals(q.shard,shard,StringComparison.OrdinalIgnoreCase))remove.Add(f);}    
-  string unk=Disk.Under(Characters,"_Unassigned");
-  if(Directory.Exists(unk)) foreach(string f in Disk.Files(unk).Where(f=>f.EndsWith(".dat",StringComparison.OrdinalIgnoreCase)))
+  string unassigned=Disk.Under(Characters,"_Unassigned");
+  if(Directory.Exists(unassigned)) foreach(string f in Disk.Files(unassigned).Where(f=>f.EndsWith(".dat",StringComparison.OrdinalIgnoreCase)))
    {if(hashes.Contains(Disk.HashFile(f)))remove.Add(f);}    
   string working=Disk.Under(Root,"working-profile.json");
   bool bound=File.Exists(working)&&string.Equals(Disk.Load<Session>(working).Character,name,StringComparison.OrdinalIgnoreCase);

@@ -52,10 +52,10 @@ namespace Midnight
             using (var installerMutex = new Mutex(true, "Local\\MidnightLauncher-" + Disk.Hash(System.Text.Encoding.UTF8.GetBytes((root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).ToLowerInvariant())), out bool ownsInstallerMutex))
             {
                 if (!ownsInstallerMutex) throw new IOException("Close the launcher before installing/updating.");
-                string key = Path.Combine(root, "launcher.json");
+                string configFile = Path.Combine(root, "launcher.json");
                 // Read before any config is written, so an existing launcher.json always wins over
                 // install-settings.json.
-                bool preserve = File.Exists(key);
+                bool preserve = File.Exists(configFile);
                 var store = new Store(root, Write);
                 store.CheckNoClient();
                 if (install)
@@ -65,7 +65,7 @@ namespace Midnight
                     {
                         var c = Disk.Load<Config>(installSettings);
                         // Store is recreated so it reads the config file just written.
-                        Disk.Save(Path.Combine(root, "launcher.json"), c); store = new Store(root, Write);
+                        Disk.Save(configFile, c); store = new Store(root, Write);
                     }
                     AppUpdate.Embedded(root);
 
@@ -237,11 +237,11 @@ namespace Midnight
                 // Same rule at a 6 px inset: 12 + 1 = 13.
                 g.DrawRectangle(inner, r.X + 6, r.Y + 6, r.Width - 13, r.Height - 13);
                 // Right and Bottom are exclusive, hence -10 against +9 on the left and top.
-                Point[] densePoints = {
+                Point[] corners = {
                     new Point(r.Left + 9, r.Top + 9), new Point(r.Right - 10, r.Top + 9),
                     new Point(r.Left + 9, r.Bottom - 10), new Point(r.Right - 10, r.Bottom - 10)
                 };
-                foreach (Point center in densePoints)
+                foreach (Point center in corners)
                 using (var gem = new LinearGradientBrush(new Rectangle(center.X - 4, center.Y - 4, 8, 8), Color.FromArgb(115, 214, 250), Color.FromArgb(8, 48, 81), 45f)) {
                     if (compact) {
                         // small controls get tiny jewels in the same gold border language.
