@@ -181,7 +181,7 @@ namespace Midnight
             if (!File.Exists(target) || Disk.HashFile(target) != Disk.HashFile(source)) File.Copy(source, target, true);
             // Per-user registration under HKCU, pointing at the hashed copy.
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
-                key.SetValue("UO Classic (rough) (TrueType)", target, Microsoft.Win32.RegistryValueKind.String);
+                key.SetValue(FontFamilyName + " (TrueType)", target, Microsoft.Win32.RegistryValueKind.String);
             // Flag 0 makes the font public to the session rather than private to this process. A
             // return of 0 means no font was added.
             if (AddFontResourceEx(target, 0, IntPtr.Zero) == 0) throw new IOException("Windows could not load the Ultima font.");
